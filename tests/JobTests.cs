@@ -31,19 +31,28 @@ public class JobTests {
   Assert.Contains("codec_type=video",Probe(file));Assert.Contains("codec_type=audio",Probe(file));Assert.InRange(Duration(file),8,13);
  }
 
- [Fact] public void JoinClassRecordsMixesExtendsAndStops(){
-  string folder=Path.Combine(Root,"join"),url="https://example.org/math";
-  Program.Save(new Settings{OutputFolder=folder});
-  Assert.Empty(Answer(()=>Program.Main(new[]{Link(new{children="Ada",title="Fractions",category="Math",url,end=Ms(4)})})));
-  Assert.Equal(1,OpenedCount(url));
-  var settings=Program.Load();settings.Microphone=true;double end=Ms(3);
-  var form=new RecordingForm(settings,new Payload{children="Bo",title="Fractions",category="Math",url=url,end=end});
-  Button stop=Find<Button>(form,"Stop"),extend=Find<Button>(form,"Add");DateTime? added=null;string shown=null;
-  var timer=new System.Windows.Forms.Timer{Interval=500};timer.Tick+=(s,e)=>{if(added==null && extend.Enabled){extend.PerformClick();added=DateTime.UtcNow;}else if(DateTime.UtcNow>added?.AddSeconds(5) && stop.Enabled){shown=Find<Label>(form).Text;stop.PerformClick();}};
-  timer.Start();Application.Run(form);timer.Dispose();
-  Assert.Equal("● Recording entire primary monitor\nBo · Fractions\nSaves at "+new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddMilliseconds(end).AddMinutes(15).ToLocalTime().ToString("t"),shown);
-  string ada=Recordings(Path.Combine(folder,"Recordings","Math","Ada")).Single(),bo=Recordings(Path.Combine(folder,"Recordings","Math","Bo")).Single();
-  Assert.InRange(Duration(ada),3,7);Assert.True(Duration(bo)>5);Assert.Contains("codec_type=audio",Probe(bo));Assert.Contains("system output audio and microphone",File.ReadAllText(bo+".txt"));Assert.Equal(2,OpenedCount(url));
+ [Fact] public void JoinClassRecordsMixesExtendsStopsAndRegistersWithTheWebsite(){
+  string folder=Path.Combine(Root,"join"),url="https://example.org/math";int port=new Random().Next(20000,40000);
+  var site=Process.Start(new ProcessStartInfo("python3",Program.Quote(Path.Combine(Stubs,"website.py"))+" "+port){UseShellExecute=false});
+  try{
+   Thread.Sleep(1000);Program.Save(new Settings{OutputFolder=folder,DeviceName="Kitchen PC"});
+   Assert.Equal(new[]{"Mirotix: Backups are connected. Recordings will be listed in Mirotix Sharing."},Answer(()=>Program.Main(new[]{Link(new{backupUrl="http://127.0.0.1:"+port+"/recordings"})})));
+   Assert.Empty(Answer(()=>Program.Main(new[]{Link(new{children="Ada",title="Fractions",category="Math",url,end=Ms(4)})})));
+   Assert.Equal(1,OpenedCount(url));
+   var settings=Program.Load();settings.Microphone=true;double end=Ms(3);
+   var form=new RecordingForm(settings,new Payload{children="Bo",title="Fractions",category="Math",url=url,end=end});
+   Button stop=Find<Button>(form,"Stop"),extend=Find<Button>(form,"Add");DateTime? added=null;string shown=null;
+   var timer=new System.Windows.Forms.Timer{Interval=500};timer.Tick+=(s,e)=>{if(added==null && extend.Enabled){extend.PerformClick();added=DateTime.UtcNow;}else if(DateTime.UtcNow>added?.AddSeconds(5) && stop.Enabled){shown=Find<Label>(form).Text;stop.PerformClick();}};
+   timer.Start();Application.Run(form);timer.Dispose();
+   Assert.Equal("● Recording entire primary monitor\nBo · Fractions\nSaves at "+new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddMilliseconds(end).AddMinutes(15).ToLocalTime().ToString("t"),shown);
+   string ada=Recordings(Path.Combine(folder,"Recordings","Math","Ada")).Single(),bo=Recordings(Path.Combine(folder,"Recordings","Math","Bo")).Single();
+   Assert.InRange(Duration(ada),3,7);Assert.True(Duration(bo)>5);Assert.Contains("codec_type=audio",Probe(bo));Assert.Contains("system output audio and microphone",File.ReadAllText(bo+".txt"));Assert.Equal(2,OpenedCount(url));
+   var backup=Process.Start(Path.Combine(Program.AppRoot,"Recorder","ClassNestRecorder.exe"),"--backup");string backups=Path.Combine(folder,"Backups");
+   for(int i=0;i<30 && !(Directory.Exists(backups) && Directory.GetFiles(backups,"*.json").Any());i++)Thread.Sleep(500);
+   Thread.Sleep(1000);backup.Kill();
+   var listed=((System.Collections.IEnumerable)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Directory.GetFiles(backups,"*.json").Single()))["recordings"]).Cast<Dictionary<string,object>>().ToList();
+   Assert.Equal(new[]{new Uri(ada).AbsoluteUri,new Uri(bo).AbsoluteUri},listed.Select(r=>r["link"]));Assert.All(listed,r=>Assert.Equal("Kitchen PC",r["device"]));
+  }finally{site.Kill();}
  }
 
  [Fact] public void JoinClassOutsideItsTimeSaysSoAndStillOpensTheClass(){

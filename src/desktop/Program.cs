@@ -1,7 +1,7 @@
-using System; using System.Diagnostics; using System.IO; using System.Web.Script.Serialization; using System.Windows.Forms; using NAudio.Wave;
+using System; using System.Diagnostics; using System.IO; using System.Net; using System.Web.Script.Serialization; using System.Windows.Forms; using NAudio.Wave;
 namespace ClassNestDesktop {
  public class Settings { public string OutputFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),"ClassNest"),DeviceName=Environment.MachineName,BackupUrl; public bool AutoRecord=true,Microphone; }
- public class Payload { public string children,title,url,category; public double end; public bool alreadyOpened; }
+ public class Payload { public string children,title,url,category,backupUrl; public double end; public bool alreadyOpened; }
  public class Silence:IWaveProvider { public Silence(WaveFormat format){WaveFormat=format;} public WaveFormat WaveFormat{get;} public int Read(byte[] buffer,int offset,int count){Array.Clear(buffer,offset,count);return count;} }
  public static class Program {
   public static readonly string AppRoot=Path.GetDirectoryName(Path.GetDirectoryName(typeof(Program).Assembly.Location));
@@ -12,15 +12,20 @@ namespace ClassNestDesktop {
   public static string Quote(string text){return "\""+text+"\"";}
   public static string Clean(string text){return string.Join("_",(text??"").Split(Path.GetInvalidFileNameChars())).Trim();}
   public static string CategoryFolder(string category){return string.IsNullOrWhiteSpace(category)?"Classes":Clean(category);}
-  public static void RegisterRecording(Settings settings,Payload input,string path){}
+  public static void RegisterRecording(Settings settings,Payload input,string path){
+   if(string.IsNullOrEmpty(settings.BackupUrl))return;
+   using(var web=new WebClient()){web.Headers[HttpRequestHeader.ContentType]="application/json";web.UploadString(settings.BackupUrl,new JavaScriptSerializer().Serialize(new{input.title,input.children,input.category,device=settings.DeviceName,link=new Uri(path).AbsoluteUri}));}
+  }
   [STAThread] public static void Main(string[] args){
    Application.EnableVisualStyles();
    try{
     var settings=Load();
     if(args.Length==0)Application.Run(new SettingsForm(settings));
+    else if(args[0]=="--backup"){string file=Path.Combine(settings.OutputFolder,"Backups","backup_"+DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")+".json");Directory.CreateDirectory(Path.GetDirectoryName(file));using(var web=new WebClient())web.DownloadFile(settings.BackupUrl,file);MessageBox.Show("Backup saved to:\n"+file,"Mirotix");}
     else{
      string link=Uri.UnescapeDataString(args[0]);
      var input=args[0]=="--test"?new Payload{children="Test",title="10 second test",end=(DateTime.UtcNow.AddSeconds(10)-new DateTime(1970,1,1)).TotalMilliseconds}:new JavaScriptSerializer().Deserialize<Payload>(link.Substring(link.IndexOf('{')));
+     if(!string.IsNullOrEmpty(input.backupUrl)){settings.BackupUrl=input.backupUrl;Save(settings);if(input.end==0){MessageBox.Show("Backups are connected. Recordings will be listed in Mirotix Sharing.","Mirotix");return;}}
      if(args[0]=="--test" || settings.AutoRecord)Application.Run(new RecordingForm(settings,input));
      else if(!input.alreadyOpened && !string.IsNullOrEmpty(input.url))Open(input.url);
     }
