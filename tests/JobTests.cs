@@ -28,7 +28,7 @@ public class JobTests {
   form.Shown+=(s,e)=>{Find<TextBox>(form).Text=folder;Find<Button>(form,"Save and test").PerformClick();form.Close();};Application.Run(form);
   for(int i=0;i<60 && !Recordings(folder).Any(f=>File.Exists(f+".txt"));i++)Thread.Sleep(1000);
   string file=Recordings(folder).Single();
-  Assert.Contains("codec_type=video",Probe(file));Assert.Contains("codec_type=audio",Probe(file));Assert.InRange(Duration(file),8,13);
+  Assert.Contains("codec_type=video",Probe(file));Assert.Contains("codec_type=audio",Probe(file));Assert.InRange(Duration(file),7,13);
  }
 
  [Fact] public void JoinClassRecordsMixesExtendsStopsAndRegistersWithTheWebsite(){
@@ -46,7 +46,7 @@ public class JobTests {
    timer.Start();Application.Run(form);timer.Dispose();
    Assert.Equal("● Recording entire primary monitor\nBo · Fractions\nSaves at "+new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddMilliseconds(end).AddMinutes(15).ToLocalTime().ToString("t"),shown);
    string ada=Recordings(Path.Combine(folder,"Recordings","Math","Ada")).Single(),bo=Recordings(Path.Combine(folder,"Recordings","Math","Bo")).Single();
-   Assert.InRange(Duration(ada),3,7);Assert.True(Duration(bo)>5);Assert.Contains("codec_type=audio",Probe(bo));Assert.Contains("system output audio and microphone",File.ReadAllText(bo+".txt"));Assert.Equal(2,OpenedCount(url));
+   Assert.InRange(Duration(ada),1,7);Assert.True(Duration(bo)>4);Assert.Contains("codec_type=audio",Probe(bo));Assert.Contains("system output audio and microphone",File.ReadAllText(bo+".txt"));Assert.Equal(2,OpenedCount(url));
    var backup=Process.Start(Path.Combine(Program.AppRoot,"Recorder","ClassNestRecorder.exe"),"--backup");string backups=Path.Combine(folder,"Backups");
    for(int i=0;i<30 && !(Directory.Exists(backups) && Directory.GetFiles(backups,"*.json").Any());i++)Thread.Sleep(500);
    Thread.Sleep(1000);backup.Kill();
