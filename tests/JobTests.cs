@@ -10,8 +10,8 @@ public class JobTests {
  static string[] Recordings(string folder)=>Directory.Exists(folder)?Directory.GetFiles(folder,"*.mp4",SearchOption.AllDirectories):new string[0];
  static string Probe(string file){var p=Process.Start(new ProcessStartInfo("ffprobe","-v error -show_entries stream=codec_type:format=duration -of compact "+Program.Quote(file)){UseShellExecute=false,RedirectStandardOutput=true});return p.StandardOutput.ReadToEnd();}
  static double Duration(string file)=>double.Parse(Probe(file).Split('=').Last(),System.Globalization.CultureInfo.InvariantCulture);
- // Runs act and closes each MessageBox or dialog that it opens; returns "title: message" of each (Mono keeps the message in msgbox_text).
- static List<string> Answer(Action act){var seen=new List<string>();var timer=new System.Windows.Forms.Timer{Interval=300};timer.Tick+=(s,e)=>{foreach(var f in Application.OpenForms.Cast<Form>().Where(f=>!(f is RecordingForm||f is SettingsForm)).ToList()){seen.Add(f.Text+": "+f.GetType().GetField("msgbox_text",BindingFlags.NonPublic|BindingFlags.Instance)?.GetValue(f));f.Close();}};timer.Start();try{act();}finally{timer.Dispose();}return seen;}
+ // Runs act and answers each MessageBox or dialog that it opens with button, else closes it; returns "title: message" of each (Mono keeps the message in msgbox_text).
+ static List<string> Answer(Action act,string button="Yes"){var seen=new List<string>();var timer=new System.Windows.Forms.Timer{Interval=300};timer.Tick+=(s,e)=>{foreach(var f in Application.OpenForms.Cast<Form>().Where(f=>!(f is RecordingForm||f is SettingsForm)).ToList()){seen.Add(f.Text+": "+f.GetType().GetField("msgbox_text",BindingFlags.NonPublic|BindingFlags.Instance)?.GetValue(f));var answer=f.Controls.OfType<Button>().FirstOrDefault(b=>b.Text.Replace("&","")==button);if(answer!=null)answer.PerformClick();else f.Close();}};timer.Start();try{act();}finally{timer.Dispose();}return seen;}
 
  [Fact] public void ParentSetupSavesShowsAgainAndRefusesAnEmptyFolder(){
   string folder=Path.Combine(Root,"setup","new folder");var form=new SettingsForm(new Settings());List<string> seen=null;
@@ -36,7 +36,9 @@ public class JobTests {
   var site=Process.Start(new ProcessStartInfo("python3",Program.Quote(Path.Combine(Stubs,"website.py"))+" "+port){UseShellExecute=false});
   try{
    Thread.Sleep(1000);Program.Save(new Settings{OutputFolder=folder,DeviceName="Kitchen PC"});
-   Assert.Equal(new[]{"Mirotix: Backups are connected. Recordings will be listed in Mirotix Sharing."},Answer(()=>Program.Main(new[]{Link(new{backupUrl="http://127.0.0.1:"+port+"/recordings"})})));
+   string connect=Link(new{backupUrl="http://127.0.0.1:"+port+"/recordings"}),asked="Mirotix: Connect backups to http://127.0.0.1:"+port+"/recordings?\nEach recording's class, child and computer name will be sent there.";
+   Assert.Equal(new[]{asked},Answer(()=>Program.Main(new[]{connect}),"No"));Assert.Null(Program.Load().BackupUrl);
+   Assert.Equal(new[]{asked,"Mirotix: Backups are connected. Recordings will be listed in Mirotix Sharing."},Answer(()=>Program.Main(new[]{connect})));
    Assert.Empty(Answer(()=>Program.Main(new[]{Link(new{children="Ada",title="Fractions",category="Math",url,end=Ms(4)})})));
    Assert.Equal(1,OpenedCount(url));
    var settings=Program.Load();settings.Microphone=true;double end=Ms(3);
@@ -62,10 +64,11 @@ public class JobTests {
   Assert.Equal(1,OpenedCount(url));Assert.Empty(Recordings(folder));
  }
 
- [Fact] public void JoinClassWithAutoRecordOffOnlyOpensTheClass(){
+ [Fact] public void JoinClassWithAutoRecordOffOnlyOpensTheClassAndOnlyAWebPage(){
   string folder=Path.Combine(Root,"off");Program.Save(new Settings{OutputFolder=folder,AutoRecord=false});
   Program.Main(new[]{Link(new{children="Ada",title="Art",url="https://example.org/opened",end=Ms(60),alreadyOpened=true})});
+  Program.Main(new[]{Link(new{children="Ada",title="Art",url="mailto:teacher@example.org",end=Ms(60)})});
   Program.Main(new[]{Link(new{children="Ada",title="Art",url="https://example.org/art",end=Ms(60)})});
-  Assert.Equal(1,OpenedCount("https://example.org/art"));Assert.Equal(0,OpenedCount("https://example.org/opened"));Assert.False(Directory.Exists(folder));
+  Assert.Equal(1,OpenedCount("https://example.org/art"));Assert.Equal(0,OpenedCount("https://example.org/opened"));Assert.DoesNotContain("mailto:teacher@example.org",File.ReadAllLines(Opened));Assert.False(Directory.Exists(folder));
  }
 }

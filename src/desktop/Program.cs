@@ -8,7 +8,7 @@ namespace ClassNestDesktop {
   static string SettingsPath=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ClassNest","settings.json");
   public static Settings Load(){return File.Exists(SettingsPath)?new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(SettingsPath)):new Settings();}
   public static void Save(Settings settings){Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));File.WriteAllText(SettingsPath,new JavaScriptSerializer().Serialize(settings));}
-  public static void Open(string url){if(Environment.OSVersion.Platform==PlatformID.Win32NT)Process.Start(new ProcessStartInfo(url){UseShellExecute=true});else Process.Start(new ProcessStartInfo("xdg-open",Quote(url)){UseShellExecute=false});}
+  public static void Open(string url){if(!Uri.TryCreate(url,UriKind.Absolute,out Uri uri) || (uri.Scheme!=Uri.UriSchemeHttp && uri.Scheme!=Uri.UriSchemeHttps))return;if(Environment.OSVersion.Platform==PlatformID.Win32NT)Process.Start(new ProcessStartInfo(url){UseShellExecute=true});else Process.Start(new ProcessStartInfo("xdg-open",Quote(url)){UseShellExecute=false});}
   public static string Quote(string text){return "\""+text+"\"";}
   public static string Clean(string text){return string.Join("_",(text??"").Split(Path.GetInvalidFileNameChars())).Trim();}
   public static string CategoryFolder(string category){return string.IsNullOrWhiteSpace(category)?"Classes":Clean(category);}
@@ -25,7 +25,7 @@ namespace ClassNestDesktop {
     else{
      string link=Uri.UnescapeDataString(args[0]);
      var input=args[0]=="--test"?new Payload{children="Test",title="10 second test",end=(DateTime.UtcNow.AddSeconds(10)-new DateTime(1970,1,1)).TotalMilliseconds}:new JavaScriptSerializer().Deserialize<Payload>(link.Substring(link.IndexOf('{')));
-     if(!string.IsNullOrEmpty(input.backupUrl)){settings.BackupUrl=input.backupUrl;Save(settings);if(input.end==0){MessageBox.Show("Backups are connected. Recordings will be listed in Mirotix Sharing.","Mirotix");return;}}
+     if(!string.IsNullOrEmpty(input.backupUrl)){bool connect=MessageBox.Show("Connect backups to "+input.backupUrl+"?\nEach recording's class, child and computer name will be sent there.","Mirotix",MessageBoxButtons.YesNo)==DialogResult.Yes;if(connect){settings.BackupUrl=input.backupUrl;Save(settings);}if(input.end==0){if(connect)MessageBox.Show("Backups are connected. Recordings will be listed in Mirotix Sharing.","Mirotix");return;}}
      if(args[0]=="--test" || settings.AutoRecord)Application.Run(new RecordingForm(settings,input));
      else if(!input.alreadyOpened && !string.IsNullOrEmpty(input.url))Open(input.url);
     }
